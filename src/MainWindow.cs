@@ -280,7 +280,8 @@ internal sealed class MainWindow : Form
 
     /// <summary>
     /// Writes the smoke result exactly once: it captures page state on failure, stops the backend
-    /// and browser within 20 seconds, records the outcome and then closes.
+    /// and browser within 20 seconds, records the outcome under "success", which Program.Main reads,
+    /// and then closes.
     /// </summary>
     private async Task CompleteSmoke(bool nativeBridgeReady = true, string? failure = null)
     {
@@ -307,7 +308,7 @@ internal sealed class MainWindow : Form
                     var scriptText = await web.CoreWebView2.ExecuteScriptAsync("({title:document.title,ready:document.readyState,text:(document.body?.innerText||'').slice(0,4096),errors:window.__cageSmokeErrors||[]})");
                     var parsed = JsonDocument.Parse(scriptText).RootElement;
                     state = parsed.Clone();
-                    await using var image = File.Create(Path.ChangeExtension(Program.SmokeOutput, ".png"));
+                    using var image = File.Create(Path.ChangeExtension(Program.SmokeOutput, ".png"));
                     await web.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, image);
                 }
                 catch (Exception ex) { failures.Add("无法保存工作台画面：" + ex.Message); }
@@ -354,7 +355,7 @@ internal sealed class MainWindow : Form
             if (nativeBridgeReady && failures.Count == 0) smokePhase = "completed";
             File.WriteAllText(Program.SmokeOutput, JsonSerializer.Serialize(new
             {
-                pass = nativeBridgeReady && failures.Count == 0, nativeBridgeReady,
+                success = nativeBridgeReady && failures.Count == 0, nativeBridgeReady,
                 frontendVersion = AppUpdater.Version,
                 smokePhase,
                 text = message.Text, backendExit, backendStatus, failures, state, sourcePath, runtimeVersion,

@@ -77,7 +77,7 @@ internal static class Program
             while (!cancellation.IsCancellationRequested)
                 try
                 {
-                    await using var pipe = new NamedPipeServerStream("Cage-" + fingerprint, PipeDirection.In, 1,
+                    using var pipe = new NamedPipeServerStream("Cage-" + fingerprint, PipeDirection.In, 1,
                         PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
                     await pipe.WaitForConnectionAsync(cancellation.Token);
                     var data = new byte[1];

@@ -132,7 +132,7 @@ internal static class UpdateInstaller
             );
             // The handle stays open until the installer has finished and the new version is
             // confirmed, so the archive cannot be replaced while it is in use.
-            await using (
+            using (
                 var hold = new FileStream(
                     plan.Archive,
                     FileMode.Open,
@@ -708,21 +708,21 @@ internal static class UpdateInstaller
         var script = Path.Combine(directory, "installation-files.ps1");
         try
         {
-            await using (
+            using (
                 var resource = typeof(UpdateInstaller).Assembly
                     .GetManifestResourceStream(
                         "Cage.InstallationFiles.ps1"
                     ) ?? throw new IOException("缺少安装文件保留组件")
             )
-            await using (var writer = File.Create(script))
+            using (var writer = File.Create(script))
                 await resource.CopyToAsync(writer);
-            await using (
+            using (
                 var resource = typeof(UpdateInstaller).Assembly
                     .GetManifestResourceStream(
                         "Cage.VerifiedFileDeletion.cs"
                     ) ?? throw new IOException("缺少安装文件校验组件")
             )
-            await using (
+            using (
                 var writer = File.Create(
                     Path.Combine(directory, "verified-file-deletion.cs")
                 )
