@@ -13,6 +13,9 @@ namespace Cage.Windows.Tests;
 [CollectionDefinition("Cage")]
 public sealed class Session : ICollectionFixture<Session>, IDisposable
 {
+    // Points the data folder at the tests' own before any test reads it.
+    public Session() => Directory.CreateDirectory(Harness.Home);
+
     public void Dispose()
     {
         Harness.StopWorkbench();
