@@ -35,8 +35,7 @@ internal static class UpdatePolicy
     public static string DownloadPath(string path, string root)
     {
         var full = Path.IsPathFullyQualified(path) ? Path.GetFullPath(path) : "";
-        var folder = Path.GetDirectoryName(full) ?? "";
-        if (!folder.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+        if (full.Length == 0 || !(Path.GetDirectoryName(full) ?? "").StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             throw new IOException("安装包不在更新目录内");
         PlainPath(full);
         return full;
