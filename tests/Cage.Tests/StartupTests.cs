@@ -108,7 +108,7 @@ public class StartupTests
 
         var shown = Core(window).ExecutedScripts.Count(script => script.Contains("cage-window-visibility"));
         Ask(window, new { action = "reconnect" });
-        Until(() => Core(window).ExecutedScripts.Count(script => script.Contains("cage-window-visibility")) > shown && Web(window).Visible);
+        Until(() => Core(window).ExecutedScripts.Count(script => script.Contains("cage-window-visibility")) > shown && !Status(window).Visible);
 
         Assert.True((bool)Ui(() => Call(window, "ProcessCmdKey", new Message(), Keys.Control | Keys.T))!);
         Assert.Contains("window.cageNativeAction?.(\"newTab\")", Scripts(window));
