@@ -107,15 +107,19 @@ internal static class Harness
     }
 
     /// <summary>The reply the window posted under the id: its "result" or its "error".</summary>
-    public static JsonElement Reply(MainWindow window, string id)
+    public static JsonElement Reply(CoreWebView2 core, string id)
     {
-        var core = Core(window);
         JsonElement? reply = null;
         Until(() => (reply = core.PostedMessages.Select(message => JsonDocument.Parse(message).RootElement).FirstOrDefault(message => message.GetProperty("id").GetString() == id)) is { ValueKind: JsonValueKind.Object });
         return reply!.Value;
     }
 
-    public static JsonElement Ask(MainWindow window, object request) => Reply(window, Send(window, request));
+    // The core is taken first: a request such as quitNow may close the window before its reply is read.
+    public static JsonElement Ask(MainWindow window, object request)
+    {
+        var core = Core(window);
+        return Reply(core, Send(window, request));
+    }
 
     public static string Error(JsonElement reply) => reply.TryGetProperty("error", out var error) ? error.GetString()! : "";
 

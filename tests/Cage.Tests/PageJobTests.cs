@@ -21,7 +21,7 @@ public sealed class PageJobTests : IDisposable
     {
         var id = Send(window, request);
         Answer(value);
-        return Reply(window, id);
+        return Reply(Core(window), id);
     }
 
     private static string Guest(string folder, string name, string text)

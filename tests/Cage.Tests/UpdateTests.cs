@@ -46,7 +46,7 @@ public class UpdateTests
             ((NotifyIcon)Field(window, "tray")!).ContextMenuStrip.Items.Cast<ToolStripItem>().Single(item => item.Text == "检查应用更新…").PerformClick();
             return Send(window, new { action = "appUpdate", operation = "check" });
         });
-        Reply(window, during);
+        Reply(Core(window), during);
         Until(() => Events(window).Any(state => Phase(state) == "available"));
         Assert.Equal("9.0.0", Events(window).Last().GetProperty("latestVersion").GetString());
         Assert.Single(Events(window), Started);
