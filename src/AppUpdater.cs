@@ -99,6 +99,8 @@ internal sealed class AppUpdater : IDisposable
                                   state["phase"] as string != "installing":
                 cancellation?.Cancel();
                 break;
+            // A check or install that cannot start now, or an ignored cancel, returns the state.
+            case "check" or "install" or "cancel":
             case "status": break;
             default: throw new InvalidDataException("更新操作无效");
         }

@@ -255,7 +255,9 @@ internal sealed class MainWindow : Form
             core.DownloadStarting += (_, e) => e.Cancel = true;
             core.PermissionRequested += (_, e) => e.State = CoreWebView2PermissionState.Deny;
             core.WebMessageReceived += Receive;
-            core.ProcessFailed += (_, _) => { webFailed = true; Error("工作台显示进程已退出。后台任务保留，可重试连接。"); };
+            // The runtime restarts the GPU and other helper processes itself; only the browser or
+            // the page's renderer failing takes the workbench down.
+            core.ProcessFailed += (_, e) => { if (e.ProcessFailedKind is CoreWebView2ProcessFailedKind.BrowserProcessExited or CoreWebView2ProcessFailedKind.RenderProcessExited or CoreWebView2ProcessFailedKind.RenderProcessUnresponsive) { webFailed = true; Error("工作台显示进程已退出。后台任务保留，可重试连接。"); } };
             core.NavigationCompleted += (_, e) =>
             {
                 if (!e.IsSuccess) { var detail = e.WebErrorStatus.ToString() switch { "Timeout" => "等待本机后台响应超时", "CannotConnect" => "本机后台没有接受连接，可能尚未启动或已经退出", "ConnectionAborted" or "ConnectionReset" => "本机工作台连接在加载完成前中断", _ => "内置网页组件未能加载本机工作台（错误类型 " + e.WebErrorStatus + "）" }; Error($"打开工作台失败：{detail}。请点击“重试连接”；仍失败时请保留此错误提示并反馈给维护者。后台任务不会因此自动结束。"); return; }

@@ -139,9 +139,10 @@ internal sealed class NativeInput : TextBox
 
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
     {
-        // Control/Alt combinations may be consumed as command keys before
-        // this control's key events; other keys continue as text input.
-        if (!composing && (keyData & (Keys.Control | Keys.Alt)) != 0)
+        // Control or Alt combinations may be consumed as command keys before
+        // this control's key events; other keys continue as text input, and so
+        // does Control with Alt, which AltGr reports on European layouts.
+        if (!composing && (keyData & (Keys.Control | Keys.Alt)) is Keys.Control or Keys.Alt)
         {
             ReadKeyMessage(msg);
             Key(keyData & Keys.KeyCode);
@@ -197,8 +198,8 @@ internal sealed class NativeInput : TextBox
     {
         base.OnTextChanged(e);
         // Plain typed text is emitted above; committed CJK text comes from composition events.
-        // This path handles paste/voice/dictation without retaining a growing private buffer.
-        if (!composing && !resetting && Text.Length > 0) Clear();
+        // Text from paste/voice/dictation is sent here, then cleared so no private buffer grows.
+        if (!composing && !resetting && Text.Length > 0) { Emit("input", Text); Clear(); }
     }
 
     private static bool IsCommand(Keys key)

@@ -134,10 +134,11 @@ internal static class SharedClipboard
                 if (reply.code != 0) throw new IOException(Backend.Text(reply.value, "message"));
                 string files = Backend.Text(reply.value, "files");
                 // The clipboard changed or was cancelled during the send. The remote selection is
-                // released, but the stale reply is still returned.
+                // released and skipped; the old revision tells the page to read again.
                 if (capturedGeneration != generation || revision != Revision)
                 {
                     try { await ReleaseRemote(Backend.Text(request, "connection_id"), files, default); } catch { }
+                    return new { revision, skipped = true };
                 }
                 return new { revision, files };
             }

@@ -73,7 +73,8 @@ internal static class UpdateInstaller
             using var deadline = new CancellationTokenSource(
                 TimeSpan.FromMinutes(5)
             );
-            var value = await Console.In.ReadLineAsync(deadline.Token);
+            // Console reads block, so each runs on its own task and the deadline ends the wait.
+            var value = await Task.Run(Console.In.ReadLine).WaitAsync(deadline.Token);
             // A null line, meaning the input closed, or a line over 16 KiB ends the run without
             // parsing. The read fails if nothing arrives within 5 minutes.
             if (value is null || value.Length > 16 * 1024)
@@ -171,9 +172,13 @@ internal static class UpdateInstaller
                 // An existing backup directory is never reused or overwritten, since it might hold
                 // an earlier recovery copy.
                 if (Directory.Exists(backupPath))
+                {
+                    // Forgotten, so the finally block does not delete that copy.
+                    backupPath = null;
                     throw new IOException(
                         "更新备份目录已存在"
                     );
+                }
                 CopyTree(plan.Target, backupPath);
                 // The backend in the backup must carry the same signature, which proves the copy
                 // is a usable rollback source before COMMIT.
@@ -187,7 +192,7 @@ internal static class UpdateInstaller
                 Console.WriteLine("READY");
                 await Console.Out.FlushAsync();
                 if (
-                    await Console.In.ReadLineAsync(deadline.Token)
+                    await Task.Run(Console.In.ReadLine).WaitAsync(deadline.Token)
                     != "COMMIT"
                 )
                     return 1;
@@ -376,7 +381,7 @@ internal static class UpdateInstaller
                     // Serialize native-installer recovery with an ordinary
                     // uninstall launched by the recovered previous version.
                     using var mutex = new Mutex(
-                        false,
+                        true,
                         "Global\\Cage.Installation",
                         out var ownsMutex
                     );

@@ -185,6 +185,7 @@ public enum CoreWebView2PreferredColorScheme { Auto, Light, Dark }
 public enum CoreWebView2PermissionState { Default, Allow, Deny }
 public enum CoreWebView2CapturePreviewImageFormat { Png, Jpeg }
 public enum CoreWebView2WebErrorStatus { Unknown, Timeout, CannotConnect, ConnectionAborted, ConnectionReset }
+public enum CoreWebView2ProcessFailedKind { BrowserProcessExited, RenderProcessExited, RenderProcessUnresponsive }
 
 public sealed class CoreWebView2NavigationStartingEventArgs
 {
@@ -211,5 +212,5 @@ public sealed class CoreWebView2WebMessageReceivedEventArgs
 public sealed class CoreWebView2NewWindowRequestedEventArgs { internal CoreWebView2NewWindowRequestedEventArgs() { } public bool Handled { get; set; } }
 public sealed class CoreWebView2DownloadStartingEventArgs { internal CoreWebView2DownloadStartingEventArgs() { } public bool Cancel { get; set; } }
 public sealed class CoreWebView2PermissionRequestedEventArgs { internal CoreWebView2PermissionRequestedEventArgs() { } public CoreWebView2PermissionState State { get; set; } }
-public sealed class CoreWebView2ProcessFailedEventArgs { internal CoreWebView2ProcessFailedEventArgs() { } }
+public sealed class CoreWebView2ProcessFailedEventArgs { internal CoreWebView2ProcessFailedEventArgs() { } public CoreWebView2ProcessFailedKind ProcessFailedKind { get; } }
 public sealed class CoreWebView2BrowserProcessExitedEventArgs { internal CoreWebView2BrowserProcessExitedEventArgs() { } }

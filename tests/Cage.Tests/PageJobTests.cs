@@ -144,5 +144,8 @@ public sealed class PageJobTests : IDisposable
         Assert.False(Result(new { action = "remoteInput", owner = Guid.NewGuid(), operation = "caret", x = 1, y = 1, height = 20 }).GetBoolean());
         // A valid activation goes on to Windows' IME calls.
         Assert.Contains("imm32", Error(Ask(window, new { action = "remoteInput", owner, operation = "activate", x = 1, y = 1, height = 20 })));
+        // AltGr, which Windows reports as Control with Alt, is left to the edit to type its character.
+        var input = Field(window, "nativeInput")!;
+        Assert.False((bool)Ui(() => Call(input, "ProcessCmdKey", System.Windows.Forms.Message.Create(nint.Zero, 0x100, nint.Zero, nint.Zero), Keys.Control | Keys.Alt | Keys.Q))!);
     }
 }

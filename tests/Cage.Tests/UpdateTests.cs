@@ -40,13 +40,13 @@ public class UpdateTests
         Offer("9.0.0");
         var window = Ready();
         var core = Core(window);
-        // The page asks while the tray's check still runs: no second check starts.
+        // The page asks while the tray's check still runs: it gets the state and no second check starts.
         var during = Ui(() =>
         {
             ((NotifyIcon)Field(window, "tray")!).ContextMenuStrip.Items.Cast<ToolStripItem>().Single(item => item.Text == "检查应用更新…").PerformClick();
             return Send(window, new { action = "appUpdate", operation = "check" });
         });
-        Reply(Core(window), during);
+        Assert.True(Reply(Core(window), during).TryGetProperty("result", out _));
         Until(() => Events(window).Any(state => Phase(state) == "available"));
         Assert.Equal("9.0.0", Events(window).Last().GetProperty("latestVersion").GetString());
         Assert.Single(Events(window), Started);
@@ -86,6 +86,9 @@ public class UpdateTests
         updater.Handle("cancel");
         Until(() => states.Any(state => state["phase"] as string == "failed"));
         Assert.Equal("更新已暂停，可稍后重试", states.Last()["message"]);
+        // Once installing, a cancel is ignored.
+        ((Dictionary<string, object?>)Field(updater, "state")!)["phase"] = "installing";
+        Assert.Equal("installing", updater.Handle("cancel")["phase"]);
     }
 
     [Fact]
