@@ -25,14 +25,14 @@ internal static class Program
             if (File.Exists(SmokeOutput)) File.Delete(SmokeOutput);
         }
         else if (args!.Length != 0) return 2;
-        AppDomain.CurrentDomain.UnhandledException += (_, event_) => Backend.Report(event_.ExceptionObject as Exception is { } exception ? exception.ToString() : "Unhandled native exception").GetAwaiter().GetResult();
-        Application.ThreadException += (_, event_) =>
+        AppDomain.CurrentDomain.UnhandledException += (_, e) => Backend.Report(e.ExceptionObject as Exception is { } exception ? exception.ToString() : "Unhandled native exception").GetAwaiter().GetResult();
+        Application.ThreadException += (_, e) =>
         {
-            Backend.Report(event_.Exception.ToString()).GetAwaiter().GetResult();
-            using var dialog = new ThreadExceptionDialog(event_.Exception);
+            Backend.Report(e.Exception.ToString()).GetAwaiter().GetResult();
+            using var dialog = new ThreadExceptionDialog(e.Exception);
             if (dialog.ShowDialog() == DialogResult.Abort) Application.Exit();
         };
-        TaskScheduler.UnobservedTaskException += (_, event_) => _ = Backend.Report(event_.Exception.ToString());
+        TaskScheduler.UnobservedTaskException += (_, e) => _ = Backend.Report(e.Exception.ToString());
         ApplicationConfiguration.Initialize();
         if (RuntimeInformation.OSArchitecture != Architecture.X64 || Environment.OSVersion.Version.Build < 19045)
         {
