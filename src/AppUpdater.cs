@@ -177,8 +177,7 @@ internal sealed class AppUpdater : IDisposable
                     throw new IOException("更新响应超过允许大小");
                 // Each stdout line is a full JSON status object, and the last one parsed becomes
                 // the result checked after the process exits.
-                var item = JsonDocument.Parse(line).RootElement;
-                result = item.Clone();
+                result = JsonDocument.Parse(line).RootElement.Clone();
                 retryAt = Backend.Text(result, "retryAt");
                 foreach (var property in result.EnumerateObject())
                     if (property.Name is not ("archivePath" or "sha256"))

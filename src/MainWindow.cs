@@ -308,8 +308,7 @@ internal sealed class MainWindow : Form
                 try
                 {
                     var scriptText = await web.CoreWebView2.ExecuteScriptAsync("({title:document.title,ready:document.readyState,text:(document.body?.innerText||'').slice(0,4096),errors:window.__cageSmokeErrors||[]})");
-                    var parsed = JsonDocument.Parse(scriptText).RootElement;
-                    state = parsed.Clone();
+                    state = JsonDocument.Parse(scriptText).RootElement.Clone();
                     using var image = File.Create(Path.ChangeExtension(Program.SmokeOutput, ".png"));
                     await web.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, image);
                 }
@@ -326,8 +325,8 @@ internal sealed class MainWindow : Form
                 var actualStatus = Backend.Text(stop, "status");
                 // Unrecognized backend statuses are recorded as "unexpected" instead of their raw
                 // text.
-                backendStatus = actualStatus is "prepared" or "stop_required" or "error" ? Backend.Text(stop, "status") : "unexpected";
-                if (stopCode != 0 || Backend.Text(stop, "status") != "prepared") throw new IOException("自检结束时无法确认后台已停止");
+                backendStatus = actualStatus is "prepared" or "stop_required" or "error" ? actualStatus : "unexpected";
+                if (stopCode != 0 || actualStatus != "prepared") throw new IOException("自检结束时无法确认后台已停止");
                 await Task.WhenAll(smokeOwnedControllers.Select(process => process.WaitForExitAsync(shutdown.Token)));
             }
             finally { foreach (var process in smokeOwnedControllers) process.Dispose(); }
@@ -396,7 +395,7 @@ internal sealed class MainWindow : Form
             expectedPort = entry.Port; smokePhase = "loading_workbench"; Text = controllerNeedsUpdate ? "Cage（更新待完成）" : "Cage"; web.CoreWebView2.Navigate(entry.AbsoluteUri);
         }
         catch (OperationCanceledException) { if (!lifetime.IsCancellationRequested) Error("启动工作台失败：等待本机后台响应超时。请点击“重试连接”；仍失败时请保留此提示并反馈给维护者。"); }
-        catch (Exception ex) { Backend.Report("Workbench startup failed: " + ex); Error(ex.Message.Any(c => c is >= (char)0x4e00 and <= (char)0x9fff) ? ex.Message : $"启动工作台失败：本机后台未返回可识别的原因（错误类型 {ex.GetType().Name}）。请点击“重试连接”；仍失败时请保留此提示并反馈给维护者。"); }
+        catch (Exception ex) { Backend.Report("Workbench startup failed: " + ex); Error(ex.Message.Any(c => c is >= '\u4e00' and <= '\u9fff') ? ex.Message : $"启动工作台失败：本机后台未返回可识别的原因（错误类型 {ex.GetType().Name}）。请点击“重试连接”；仍失败时请保留此提示并反馈给维护者。"); }
         finally { bootstrapping = false; }
     }
 
