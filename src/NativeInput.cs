@@ -71,21 +71,21 @@ internal sealed class NativeInput : TextBox
     }
 
     // Returns false for malformed or stale requests.
-    internal bool ProcessRequest(JsonElement value, Control web, double zoom)
+    internal bool ProcessRequest(JsonElement request, Control web, double zoom)
     {
-        var request = Backend.Text(value, "owner");
+        var requestOwner = Backend.Text(request, "owner");
         // The owner must be a GUID; anything else is rejected before any state changes.
-        if (!Guid.TryParse(request, out _)) return false;
-        var operation = Backend.Text(value, "operation");
+        if (!Guid.TryParse(requestOwner, out _)) return false;
+        var operation = Backend.Text(request, "operation");
         if (operation == "activate")
         {
             // Switching to a different owner cancels the previous owner's composition first, so
             // its end event goes to the old owner before the owner changes.
-            if (owner != request) { Cancel(); owner = request; }
+            if (owner != requestOwner) { Cancel(); owner = requestOwner; }
             Visible = true;
             BringToFront();
         }
-        else if (owner != request)
+        else if (owner != requestOwner)
         {
             return false;
         }
@@ -93,9 +93,9 @@ internal sealed class NativeInput : TextBox
         {
             // Coordinates are limited to plus or minus 32768 and a height up to 4096, so scaling
             // by DPI and zoom stays well inside int range when cast.
-            if (!value.TryGetProperty("x", out var xv) || !xv.TryGetDouble(out var xn) ||
-                !value.TryGetProperty("y", out var yv) || !yv.TryGetDouble(out var yn) ||
-                !value.TryGetProperty("height", out var hv) || !hv.TryGetDouble(out var hn) ||
+            if (!request.TryGetProperty("x", out var xv) || !xv.TryGetDouble(out var xn) ||
+                !request.TryGetProperty("y", out var yv) || !yv.TryGetDouble(out var yn) ||
+                !request.TryGetProperty("height", out var hv) || !hv.TryGetDouble(out var hn) ||
                 !double.IsFinite(xn) || !double.IsFinite(yn) || !double.IsFinite(hn) ||
                 Math.Abs(xn) > 32768 || Math.Abs(yn) > 32768 || hn <= 0 || hn > 4096) return false;
             // Page coordinates are CSS pixels; at 144 DPI and zoom 1.25 the factor is 1.5 times
@@ -217,7 +217,7 @@ internal sealed class NativeInput : TextBox
     private void Key(Keys key, bool down = true, string? text = null)
     {
         if (owner.Length == 0) return;
-        var raw = key switch
+        (string Key, string Code) raw = key switch
         {
             Keys.Enter => ("Enter", "Enter"),
             Keys.Tab => ("Tab", "Tab"),
@@ -276,7 +276,7 @@ internal sealed class NativeInput : TextBox
             Keys.ShiftKey when scanCode == 0x36 => "ShiftRight",
             Keys.ControlKey when extendedKey => "ControlRight",
             Keys.Menu when extendedKey => "AltRight",
-            _ => raw.Item2,
+            _ => raw.Code,
         };
         // Without the extended flag, navigation keys came from the numeric keypad with NumLock
         // off, so the scan code recovers which keypad key produced them.
@@ -292,7 +292,7 @@ internal sealed class NativeInput : TextBox
         publish(new Dictionary<string, object?> {
             ["owner"] = owner,
             ["kind"] = down ? "keydown" : "keyup",
-            ["key"] = text ?? raw.Item1, ["code"] = code, ["textKey"] = text != null,
+            ["key"] = text ?? raw.Key, ["code"] = code, ["textKey"] = text != null,
             ["repeat"] = repeating,
             ["ctrlKey"] = (ModifierKeys & Keys.Control) != 0,
             ["altKey"] = (ModifierKeys & Keys.Alt) != 0,
