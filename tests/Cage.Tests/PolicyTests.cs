@@ -3,7 +3,7 @@ using static Cage.Windows.Tests.Harness;
 
 namespace Cage.Windows.Tests;
 
-/// <summary>The rules that the jobs rest on: UpdatePolicy's and Backend's.</summary>
+/// <summary>The rules that the page, start-up and updates rest on: UpdatePolicy's and Backend's.</summary>
 [Collection("Cage")]
 public class PolicyTests
 {

@@ -8,7 +8,7 @@ namespace Cage.Windows.Tests;
 
 /// <summary>The page's file, clipboard and other requests through MainWindow's bridge.</summary>
 [Collection("Cage")]
-public sealed class PageJobTests : IDisposable
+public sealed class PageRequestTests : IDisposable
 {
     private readonly MainWindow window = Ready();
     private static string Environment => Path.Combine(State, "environments", "local");
