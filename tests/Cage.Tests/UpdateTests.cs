@@ -183,7 +183,7 @@ public class UpdateTests
                 stream.CopyTo(file);
         var pwsh = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../.tools/pwsh"));
         var receipt = Path.Combine(helper, "Cage.cage-installation.json");
-        (int, string) Script(string operation, string source, string target, params string[] backup)
+        (int Code, string Errors) Script(string operation, string source, string target, params string[] backup)
         {
             using var process = Process.Start(Backend.StartInfo(pwsh, ["-NoProfile", "-File", Path.Combine(helper, "installation-files.ps1"), "-Operation", operation, "-Source", source, "-Target", target, "-Receipt", receipt, "-LegacyTarget", .. backup]))!;
             _ = Backend.Drain(process.StandardOutput, default);
@@ -204,16 +204,16 @@ public class UpdateTests
         File.WriteAllText(Path.Combine(target, "notes", "mine.txt"), "personal");
         var staged = Installation(target + ".restore", "old");
         var failed = target + ".failed";
-        Assert.Equal(0, Script("prepare", target, staged, "-Backup", failed).Item1);
+        Assert.Equal(0, Script("prepare", target, staged, "-Backup", failed).Code);
         Assert.Equal(staged, Backend.Text(JsonDocument.Parse(File.ReadAllText(receipt)).RootElement, "stagePath"));
         Directory.Move(target, failed);
-        Assert.Equal(0, Script("move", failed, staged).Item1);
+        Assert.Equal(0, Script("move", failed, staged).Code);
         Assert.True(File.Exists(Path.Combine(staged, "notes", "mine.txt")));
-        Assert.Equal(0, Script("restore", staged, failed).Item1);
+        Assert.Equal(0, Script("restore", staged, failed).Code);
         Assert.Equal("personal", File.ReadAllText(Path.Combine(failed, "notes", "mine.txt")));
-        Assert.Equal(0, Script("move", failed, staged).Item1);
+        Assert.Equal(0, Script("move", failed, staged).Code);
         Directory.Move(staged, target);
-        Assert.Equal(0, Script("cleanup", failed, target).Item1);
+        Assert.Equal(0, Script("cleanup", failed, target).Code);
         Assert.False(Directory.Exists(failed) || File.Exists(receipt));
         Assert.Equal("personal", File.ReadAllText(Path.Combine(target, "notes", "mine.txt")));
         var (code, reason) = Script("move", failed, target);
